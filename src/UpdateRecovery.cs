@@ -22,11 +22,12 @@ internal static class UpdateRecovery
 
     /// <summary>
     /// C:\A\b becomes \\?\C:\A\b and \\server\share\x becomes \\?\UNC\server\share\x. Already
-    /// prefixed paths pass through unchanged, so calling this twice is harmless.
+    /// prefixed paths pass through unchanged, so calling this twice is harmless, and so does every
+    /// path where the separator is not '\', since the prefix is Windows' own.
     /// </summary>
     private static string Extended(string path)
     {
-        if (path.StartsWith(@"\\?\")) return path;
+        if (path.StartsWith(@"\\?\") || Path.DirectorySeparatorChar != '\\') return path;
         return path.StartsWith(@"\\") ? @"\\?\UNC\" + path.Substring(2) : @"\\?\" + path;
     }
 
@@ -160,8 +161,8 @@ internal static class UpdateRecovery
                 : Inside(fallback, plan);
         var planInfo = Read(planPath);
         // Windows paths are case-insensitive.
-        if (!string.Equals(Path.GetFullPath(Convert.ToString(planInfo["root"])).TrimEnd('\\'),
-            Path.GetFullPath(root).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(Path.GetFullPath(Convert.ToString(planInfo["root"])).TrimEnd(Path.DirectorySeparatorChar),
+            Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
             throw new IOException("更新记录属于其他安装目录");
         string updateDir = Path.GetDirectoryName(planPath);
         string stateDir = Path.Combine(updateDir, "transaction");
