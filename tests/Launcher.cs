@@ -13,7 +13,7 @@ internal static class Launcher
     private static readonly string Repository = typeof(Launcher).Assembly
         .GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "Root").Value;
 
-    public static readonly string Windows = Path.Combine(Repository, "stubs", "Windows");
+    private static readonly string Windows = Path.Combine(Repository, "stubs", "Windows");
 
     /// <summary>A fresh copy of the built folder, as the user unpacked it.</summary>
     public static string Root()
