@@ -3,7 +3,6 @@
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
-#include <string.h>
 
 static char *Utf8(const uint16_t *text, char *buffer, size_t size)
 {
