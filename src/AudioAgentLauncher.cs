@@ -81,20 +81,20 @@ internal static class AudioAgentLauncher
         string app = Path.Combine(root, "app");
         string runtime = Path.Combine(app, ".runtime", "python312", "pythonw.exe");
         string entry = Path.Combine(app, "audioagent_unified_desktop.py");
+        // Only this exact single argument counts. It skips update recovery, the icon refresh and
+        // the runtime probe, shows no dialog, and returns 0 when the layout is intact.
+        bool layoutCheck = args.Length == 1 && args[0] == "--check-layout";
 
         if (!Environment.Is64BitOperatingSystem)
         {
-            MessageBox.Show("AudioArk 需要 64 位 Windows。", "AudioArk 1.3.23");
+            if (!layoutCheck) MessageBox.Show("AudioArk 需要 64 位 Windows。", "AudioArk 1.3.23");
             return 2;
         }
         if (!File.Exists(runtime) || !File.Exists(entry))
         {
-            MessageBox.Show("请先完整解压 AudioArk 文件夹，再双击 AudioArk.exe。请勿只复制启动程序。", "AudioArk 1.3.23");
+            if (!layoutCheck) MessageBox.Show("请先完整解压 AudioArk 文件夹，再双击 AudioArk.exe。请勿只复制启动程序。", "AudioArk 1.3.23");
             return 3;
         }
-        // Only this exact single argument counts. It skips update recovery, the icon refresh and
-        // the runtime probe, shows no dialog, and returns 0 when the layout is intact.
-        bool layoutCheck = args.Length == 1 && args[0] == "--check-layout";
         if (!layoutCheck)
         {
             try

@@ -14,6 +14,8 @@ public class LaunchTests
         bytes[0] ^= 1;
         File.WriteAllBytes(entry, bytes);
         Assert.Equal(6, Launcher.Run(root, args: "--check-layout").Code);
+        File.Delete(entry);
+        Assert.Equal(3, Launcher.Run(root, args: "--check-layout").Code);
     }
 
     [Fact]
