@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
@@ -130,7 +131,9 @@ internal static class UpdateRecovery
         int pid = Convert.ToInt32(info["pid"]);
         // A live process with this pid, started within 10 seconds of the recorded Unix-seconds
         // "started", is taken as the updater still running. The time check stops a reused pid from
-        // blocking launch, and a vanished pid throws ArgumentException so recovery proceeds.
+        // blocking launch. A vanished pid throws ArgumentException, one that exits before its start
+        // time is read throws InvalidOperationException, and one that may not be opened (such as a
+        // protected process) throws Win32Exception; none of these is the updater, so recovery proceeds.
         // Without a pid, a handoff written under 30 seconds ago counts as in progress.
         if (pid > 0)
         {
@@ -143,6 +146,8 @@ internal static class UpdateRecovery
                     return false;
             }
             catch (ArgumentException) { }
+            catch (InvalidOperationException) { }
+            catch (Win32Exception) { }
         }
         else if ((DateTime.UtcNow - File.GetLastWriteTimeUtc(handoff)).TotalSeconds < 30) return false;
 
