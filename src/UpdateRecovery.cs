@@ -64,15 +64,13 @@ internal static class UpdateRecovery
     /// </summary>
     private static string Target(string root, string name)
     {
-        string[] parts;
-        if (name.Contains(@"\") || name.Contains(":") || name.StartsWith("/") || Array.IndexOf(name.Split(new[] { '/' }), "..") >= 0)
+        if (name.Contains(@"\") || name.Contains(":") || name.StartsWith("/") || Array.IndexOf(name.Split('/'), "..") >= 0)
             throw new IOException("更新文件名无效");
-        parts = name.Split('/');
-        foreach (var portion in parts)
+        string[] parts = name.Split('/');
+        foreach (var part in parts)
         {
-            string item = portion.ToLowerInvariant();
             if (Array.IndexOf(new[] { "data_v06", "projects_v06", "vst", "audioagent_output", "settings_v06.json",
-                "account.dat", "account.bak", "presets", "logs", "audioagent_boot.json" }, item) >= 0)
+                "account.dat", "account.bak", "presets", "logs", "audioagent_boot.json" }, part.ToLowerInvariant()) >= 0)
                 throw new IOException("不能恢复或覆盖用户数据");
         }
         bool managed = name == "AudioAgent.exe" || name == "AudioArk.exe"
