@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 
 internal static class UpdateRecovery
@@ -83,7 +84,7 @@ internal static class UpdateRecovery
             string packageName = parts[4];
             managed = Array.IndexOf(new[] { "torch", "torchaudio", "torchvision", "functorch", "torchgen", "nvidia" },
                     packageName) >= 0
-                || System.Text.RegularExpressions.Regex.IsMatch(packageName,
+                || Regex.IsMatch(packageName,
                     @"^(torch|torchaudio|torchvision)-[a-zA-Z0-9_.+\-]+\.dist-info$");
         }
         managed = managed || name.StartsWith("app/.runtime/model_cache/", StringComparison.Ordinal)
