@@ -65,9 +65,9 @@ internal static class UpdateRecovery
     /// </summary>
     private static string Target(string root, string name)
     {
-        if (name.Contains(@"\") || name.Contains(":") || name.StartsWith("/") || Array.IndexOf(name.Split('/'), "..") >= 0)
-            throw new IOException("更新文件名无效");
         string[] parts = name.Split('/');
+        if (name.Contains(@"\") || name.Contains(":") || name.StartsWith("/") || Array.IndexOf(parts, "..") >= 0)
+            throw new IOException("更新文件名无效");
         foreach (var part in parts)
         {
             if (Array.IndexOf(new[] { "data_v06", "projects_v06", "vst", "audioagent_output", "settings_v06.json",
